@@ -336,13 +336,13 @@ namespace KactusClient
             {
                 p_data_out = 0;
                 p_txtError = Ex.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException Ex)
             {
                 p_data_out = 0;
                 p_txtError = Ex.Message;
-                return 0;
+                return 1;
             }
             catch (System.Exception Ex)
             {

@@ -267,6 +267,9 @@ namespace KactusClient.Tests
                 int recsOut;
                 object parametros = "", owner = null;
                 Assert.NotEmpty((object[])cliente.AS_GetRecords("USUARIOS", -1, out recsOut, 0, "", ref parametros, ref owner));
+                // Sin servidor, el nuevo ingreso falla y se informa como COMException.
+                fixture.Servidor.Stop();
+                Assert.Throws<COMException>(() => cliente.AS_GetRecords("USUARIOS", -1, out recsOut, 0, "", ref parametros, ref owner));
                 cliente.Dispose();
             }
             finally
