@@ -1,13 +1,17 @@
-// Stand-in for the Kactus application server: speaks .NET Message Framing over TCP on 127.0.0.1
-// and dispatches each message to ServicioKactus, one session (and service object) a connection.
+// Stand-in for the Kactus application server: speaks .NET Message Framing over TCP on 127.0.0.1,
+// only after the TLS upgrade (net.tcp Transport security), and dispatches each message to
+// ServicioKactus, one session (and service object) a connection.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
@@ -24,6 +28,7 @@ namespace KactusServer
         readonly TcpListener listener;
         readonly List<TcpClient> conexiones = new List<TcpClient>();
         readonly SqliteConnection db = new SqliteConnection("Data Source=:memory:");
+        readonly X509Certificate2 certificado = Certificado();
 
         public static void Main(string[] args)
         {
@@ -86,7 +91,7 @@ namespace KactusServer
             var buffers = BufferManager.CreateBufferManager(0, int.MaxValue);
             try
             {
-                var flujo = conexion.GetStream();
+                Stream flujo = conexion.GetStream();
                 while (true)
                 {
                     switch (flujo.ReadByte())
@@ -95,7 +100,18 @@ namespace KactusServer
                         case 0x01: Leer(flujo, 1); break;
                         case 0x02: Leer(flujo, LeerLargo(flujo)); break;
                         case 0x03: Leer(flujo, 1); break;
-                        case 0x0C: flujo.WriteByte(0x0B); break;
+                        case 0x09:
+                            Leer(flujo, LeerLargo(flujo));
+                            flujo.WriteByte(0x0A);
+                            var ssl = new SslStream(flujo);
+                            ssl.AuthenticateAsServer(certificado);
+                            flujo = ssl;
+                            break;
+                        case 0x0C:
+                            if (!(flujo is SslStream))
+                                return;
+                            flujo.WriteByte(0x0B);
+                            break;
                         case 0x06:
                             var pedido = encoder.ReadMessage(new ArraySegment<byte>(Leer(flujo, LeerLargo(flujo))), buffers);
                             var respuesta = encoder.WriteMessage(Despachar(pedido, servicio), int.MaxValue, buffers);
@@ -143,6 +159,33 @@ namespace KactusServer
             }
             respuesta.Headers.RelatesTo = pedido.Headers.MessageId;
             return respuesta;
+        }
+
+        // Certificado para "localhost", creado la primera vez y puesto en el almacen Root del usuario
+        // para que el cliente confie en el, como hace un certificado de desarrollo.
+        static X509Certificate2 Certificado()
+        {
+            const string sujeto = "CN=localhost, O=KactusServer stand-in";
+            using (var mio = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            using (var raiz = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                mio.Open(OpenFlags.ReadWrite);
+                raiz.Open(OpenFlags.ReadWrite);
+                var certificado = mio.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, sujeto, false).OfType<X509Certificate2>()
+                    .FirstOrDefault(c => c.HasPrivateKey && c.NotAfter > DateTime.Now.AddDays(1));
+                if (certificado == null)
+                {
+                    var pedido = new CertificateRequest(sujeto, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    var nombres = new SubjectAlternativeNameBuilder();
+                    nombres.AddDnsName("localhost");
+                    pedido.CertificateExtensions.Add(nombres.Build());
+                    certificado = pedido.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+                    certificado = X509CertificateLoader.LoadPkcs12(certificado.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
+                    mio.Add(certificado);
+                }
+                raiz.Add(X509CertificateLoader.LoadCertificate(certificado.RawData));
+                return certificado;
+            }
         }
 
         static DataContractSerializer Serializador(Type tipo, string nombre)
