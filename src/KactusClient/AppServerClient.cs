@@ -64,11 +64,11 @@ namespace KactusClient
         {
             try
             {
-                var obedm = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obedm == null)
+                var resultado = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (resultado == null)
                     return System.DBNull.Value;
                 else
-                    return obedm;
+                    return resultado;
             }
             catch (FaultException Ex)
             {
@@ -77,20 +77,20 @@ namespace KactusClient
             catch (CommunicationException)
             {
                 InicializaServer();
-                var obedm = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obedm == null)
+                var resultado = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (resultado == null)
                     return System.DBNull.Value;
                 else
-                    return obedm;
+                    return resultado;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                var obedm = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obedm == null)
+                var resultado = this.com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (resultado == null)
                     return System.DBNull.Value;
                 else
-                    return obedm;
+                    return resultado;
             }
             catch (System.Exception Ex)
             {
@@ -119,9 +119,9 @@ namespace KactusClient
             try
             {
 
-                var obedm = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref pParms, ref OwnerData);
+                var resultado = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref pParms, ref OwnerData);
                 Params = "";
-                return obedm;
+                return resultado;
             }
             catch (FaultException Ex)
             {
@@ -131,16 +131,16 @@ namespace KactusClient
             catch (CommunicationException)
             {
                 InicializaServer();
-                var obedm = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref pParms, ref OwnerData);
+                var resultado = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref pParms, ref OwnerData);
                 Params = "";
-                return obedm;
+                return resultado;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                var obedm = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref pParms, ref OwnerData);
+                var resultado = this.com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref pParms, ref OwnerData);
                 Params = "";
-                return obedm;
+                return resultado;
             }
             catch (System.Exception Ex)
             {
