@@ -35,7 +35,7 @@ namespace KactusClient
 
     public class AppServerClient: IAppServerFacade, Midas.IAppServer, IDisposable
     {
-        string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        string MensajeInactividad = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         ServiceReference.IKactusService com;
 
         private object g_data_in;
@@ -174,7 +174,7 @@ namespace KactusClient
             }
             catch (TimeoutException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + MensajeInactividad);
             }
             catch (System.Exception Ex)
             {
@@ -201,7 +201,7 @@ namespace KactusClient
             }
             catch (TimeoutException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + MensajeInactividad);
             }
             catch (System.Exception Ex)
             {
@@ -228,7 +228,7 @@ namespace KactusClient
             }
             catch (TimeoutException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + MensajeInactividad);
             }
             catch (System.Exception Ex)
             {
@@ -254,7 +254,7 @@ namespace KactusClient
             }
             catch (TimeoutException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + MensajeInactividad);
             }
             catch (System.Exception Ex)
             {
@@ -279,7 +279,7 @@ namespace KactusClient
             }
             catch (TimeoutException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + MensajeInactividad);
             }
             catch (System.Exception Ex)
             {
@@ -375,11 +375,11 @@ namespace KactusClient
             }
             catch (CommunicationException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + MensajeInactividad);
             }
             catch (TimeoutException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + MensajeInactividad);
             }
             catch (System.Exception Ex)
             {
@@ -400,11 +400,11 @@ namespace KactusClient
             }
             catch (CommunicationException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (System.Exception Ex)
             {
@@ -424,11 +424,11 @@ namespace KactusClient
             }
             catch (CommunicationException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (System.Exception Ex)
             {
@@ -453,11 +453,11 @@ namespace KactusClient
             }
             catch (CommunicationException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (System.Exception Ex)
             {
@@ -480,11 +480,11 @@ namespace KactusClient
             }
             catch (CommunicationException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (System.Exception Ex)
             {
@@ -506,11 +506,11 @@ namespace KactusClient
             }
             catch (CommunicationException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException Ex)
             {
-                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + Message);
+                throw new System.Runtime.InteropServices.COMException(Ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (System.Exception Ex)
             {
