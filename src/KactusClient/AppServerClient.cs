@@ -12,7 +12,7 @@ namespace KactusClient
     [ComVisible(true), Guid("C9ABBDBA-5669-4EAA-87D9-218A32A12921")]
     public interface IAppServerFacade
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStServicio);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -41,8 +41,8 @@ namespace KactusClient
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_servicio;
 
         public AppServerClient()
         {
@@ -51,7 +51,7 @@ namespace KactusClient
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_servicio);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
         }
@@ -290,11 +290,11 @@ namespace KactusClient
  
         #endregion
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStServicio)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new KactusDiscovery.ServiceWrapper<IKactusService>(valueA, valueB).Channel;
+            g_servidor = pStServidor;
+            g_servicio = pStServicio;
+            com = new KactusDiscovery.ServiceWrapper<IKactusService>(pStServidor, pStServicio).Channel;
 
         }
 
