@@ -471,8 +471,7 @@ namespace KactusClient
             {
                 object[] lIsoCmdIn = (object[])pDataIN;
 
-                int returnCmd = com.GenerarRMT(lIsoCmdIn);
-                return returnCmd;
+                return com.GenerarRMT(lIsoCmdIn);
             }
             catch (FaultException Ex)
             {
