@@ -28,7 +28,7 @@ namespace KactusServer
         readonly TcpListener listener;
         readonly List<TcpClient> conexiones = new List<TcpClient>();
         readonly SqliteConnection db = new SqliteConnection("Data Source=:memory:");
-        readonly X509Certificate2 certificado = Certificado();
+        static readonly X509Certificate2 certificado = Certificado();
 
         public static void Main(string[] args)
         {
